@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
-using exnLib;
-using exnMsrmntsBase;
+using bririzoLib;
+using bririzoMsrmntsBase;
 using quabeTro;
 using HostServices;
 using VectorDraw.Professional.vdPrimaries;
@@ -56,7 +56,7 @@ namespace quabeTro
             // The current element is saved before it is replaced by the new one.
             Save(false);
 
-            MsrmntRebars msrmnt = exnMsrmntsBase.MsrmntBase.LoadMeasurement(operationId, proj, msrmntId, MsrmntClassType.REBARS, doc) as MsrmntRebars;
+            MsrmntRebars msrmnt = bririzoMsrmntsBase.MsrmntBase.LoadMeasurement(operationId, proj, msrmntId, MsrmntClassType.MsrmntRebars, doc) as MsrmntRebars;
             Guid nodeId = RbrElmnt.Add(msrmnt);
 
             ProjectViewNotificationMessage pnm = new ProjectViewNotificationMessage(ProjectViewNotificationCode.FocusTreeNodeTo, RbrElmnt.Msrmnt.MSRMNTProjGID, new pncFocusNodeInfo() { FocusToNodeId = nodeId });
@@ -70,7 +70,7 @@ namespace quabeTro
             if (saveExisting) Save(false);
 
             //load measurement
-            RbrElmnt.Msrmnt = exnMsrmntsBase.MsrmntBase.LoadMeasurement(operationId, proj, msrmntId, MsrmntClassType.REBARS, doc) as MsrmntRebars;
+            RbrElmnt.Msrmnt = bririzoMsrmntsBase.MsrmntBase.LoadMeasurement(operationId, proj, msrmntId, MsrmntClassType.MsrmntRebars, doc) as MsrmntRebars;
             //Load type
             RbrElmnt.Load(reId);
 

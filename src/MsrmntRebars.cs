@@ -99,7 +99,7 @@ namespace quabeTro
         /// under a sheet-measurement node, that parent becomes the root. This relies on the parent
         /// node being present in Nodes4View.
         /// </summary>
-        private void SetMsrmntIds(Guid msrmntId, bool search4Root)
+        protected override void SetMsrmntIds(Guid msrmntId, bool search4Root)
         {
             m_MsrmntId = msrmntId;
             RootMsrmntId = m_MsrmntId;
@@ -120,7 +120,7 @@ namespace quabeTro
             indx = m_RebarsTree.Nodes4View.FindIndex(s => s.Id == node.ParentId);
             var parentNode = (MsrmntRebarsTreeNode) m_RebarsTree.Nodes4View[indx];
 
-            if (parentNode.NodeType == (int) MsrmntRebarsTreeNodeTypes.txN_REBARSHEETMSRMNT)
+            if (parentNode.NodeType == (int) MsrmntTreeNodeTypes.txN_REBARSHEETMSRMNT)
                 RootMsrmntId = parentNode.Id;
         }
 

@@ -1,5 +1,5 @@
-using exnLib;
-using exnLibrary;
+using bririzoLib;
+using bririzoLibrary;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -13,7 +13,7 @@ using VectorDraw.Professional.vdPrimaries;
 using VectorDraw.Geometry;
 using VectorDraw.Professional.Components;
 using VectorDraw.Professional.vdObjects;
-using exnLib.exnServices;
+using bririzoServices;
 using ILStandardLIB;
 
 namespace quabeTro
@@ -47,11 +47,11 @@ namespace quabeTro
 			if (libShapeBlock == null)
 			{
 				Guid shpId = libShapeId;
-				var rw = ExnAppServices.Lib.Shapes.Select(string.Format("ShpId = '{0}'",  shpId));
+				var rw = BririzoAppServices.Lib.Shapes.Select(string.Format("ShpId = '{0}'",  shpId));
 				if (rw.Length == 0)
 				{
 					shpId = tblLibShapeId;
-					rw = ExnAppServices.Lib.Shapes.Select(string.Format("ShpId = '{0}'",  shpId));
+					rw = BririzoAppServices.Lib.Shapes.Select(string.Format("ShpId = '{0}'",  shpId));
 				}
 				// A block is built only when exactly one library row matches.
 				if (rw.Length == 1)
@@ -71,8 +71,8 @@ namespace quabeTro
 
 		public static object GetRebarElmntFigBlock(IProjectDomainExt proj, Guid mreId, vdFigure fig,
 			Guid libShapeId, Guid tblLibShapeId, string shpBlockName, int rotation,
-			vdLayer lr, bool returnBlock, double dimHeight, bool showDomensions, Boolean useColors, Color shapeColor, 
-			Color dimColor, Box bx)
+			vdLayer lr = null, bool returnBlock = false, double dimHeight = 0, bool showDomensions = true, Boolean useColors = false,
+			Color shapeColor = default(Color), Color dimColor = default(Color), Box bx = null)
 		{
 			if (fig == null)
 				return null;
@@ -246,9 +246,9 @@ namespace quabeTro
 
 		private static void GetRectDimensions(Box bx, ref double w, ref double h)
 		{
-			w = AppSettings.ShapeWidth;
+			w = ilAppSettings.AppSettings.ShapeWidth;
 			w = w.IsZero() ? 3.2 : w;
-			h = AppSettings.ShapeHeight;
+			h = ilAppSettings.AppSettings.ShapeHeight;
 			h = h.IsZero() ? 0.72 : h;
 			if (bx == null) return;
 			// The box replaces the default size when either of its sides reaches the default; a
@@ -279,9 +279,9 @@ namespace quabeTro
 				// A zero height means the default text height from settings, given in metres and
 				// converted to drawing units.
 				double dimTxtHeight = dimHeight.IsZero() ?
-					Math.Round(AppSettings.RebarElmntDimTextHeight *
-					ExnAppServices.Lib.UnitAliases.UnitToUnitCoef( "m", pl.Document.DrngUnit(proj)), 6) : dimHeight;
-				double drwUnitToMeter = ExnAppServices.Lib.UnitAliases.UnitToUnitCoef(pl.Document.DrngUnit(proj), "m");
+					Math.Round(ilAppSettings.AppSettings.RebarElmntDimTextHeight *
+					BririzoAppServices.Lib.UnitAliases.UnitToUnitCoef( "m", pl.Document.DrngUnit(proj)), 6) : dimHeight;
+				double drwUnitToMeter = BririzoAppServices.Lib.UnitAliases.UnitToUnitCoef(pl.Document.DrngUnit(proj), "m");
 				Matrix matrix = pl.ECSMatrix.GetInvertion();
 				for (int k = 0; k < pl.VertexList.Count - 1; k++)
 				{
@@ -292,7 +292,7 @@ namespace quabeTro
 					if (!sideLength.IsZero())
 					{
 						gPoint point = null;
-						double rotation = exnLibExt.GetMidPosition(v1, v2,
+						double rotation = alcDrawingExt.GetMidPosition(v1, v2,
 							ref point, true,pl.IsClockwise(), matrix);
 						vdText text = new vdText();
 						text.SetUnRegisterDocument(pl.Document);

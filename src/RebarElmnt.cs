@@ -15,9 +15,9 @@ using VectorDraw.Serialize;
 using VectorDraw.Professional.PrimaryObjects;
 using VectorDraw.Geometry;
 using VectorDraw.Render;
-using exnLib;
-using exnLibrary;
-using exnMsrmntsBase;
+using bririzoLib;
+using bririzoLibrary;
+using bririzoMsrmntsBase;
 using VectorDraw.Professional.vdPrimaries;
 using System.ComponentModel;
 
@@ -715,7 +715,7 @@ namespace quabeTro
         }
 
         // Save the element to db
-        public bool Save(bool saveMsrmnt, IAction action, bool createActionIfNull = true)
+        public bool Save(bool saveMsrmnt = false, IAction action = null, bool createActionIfNull = true)
         {
             // Unmodified items are not written at all, and false is returned.
             if (!this.Modified) return false;
@@ -816,7 +816,7 @@ namespace quabeTro
         /// </summary>
         void DoCalcs()
         {
-            DataRow[] drs = exnLib.exnServices.ExnAppServices.Lib.RebarSizes.Select(string.Format("RSCode = '{0}'", this.MRERebarSizeCode));
+            DataRow[] drs = bririzoServices.BririzoAppServices.Lib.RebarSizes.Select(string.Format("RSCode = '{0}'", this.MRERebarSizeCode));
             this.m_MRETotalBarsNo = 1;
             if (MREBarsNo > 0) m_MRETotalBarsNo = MREBarsNo;
             else if (MREAllctnLen > 0 && MRESpacing > 0)

@@ -236,7 +236,7 @@ namespace quabeTro
          tb.PenColor = new vdColor(rts.Params.FrameColor);
          tb.TextColor = rts.Params.TextColor;
          tb.InsertionPoint = insp;
-         tb.LineWeight = VectorDraw.Professional.Constants.VdConstLineWeight.vdLw15;
+         tb.LineWeight = VectorDraw.Professional.Constants.VdConstLineWeight.vdLnWt015;
 
          tb.TextHeight = cmTodu(doc, rts.Params.TextHeight);
          tb.CellHeight = cmTodu(doc, rts.Params.RowHeight);

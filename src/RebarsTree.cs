@@ -43,7 +43,27 @@ namespace quabeTro
         {
             // Nodes4View must be assigned before Update or UpdateNode is called, because both read
             // it without a null check.
-            Nodes4View = null;
+            Nodes4View = new BindingList<MsrmntRebarsTreeNode>();
+        }
+
+        /// <summary>
+        /// Loads a node for each sheet and measurement of the measurements view and for each stored
+        /// rebar element.
+        /// </summary>
+        public override void Load(int level, bool expanded)
+        {
+            base.Load(level, expanded);
+            Nodes4View.Clear();
+            foreach (DataRow dr in (Proj.MdtrExec(bririzoMediatorLib.ProjMdtrActions.GetMsrmntsView, null, false) as DataTable).Rows)
+            {
+                MsrmntRebarsTreeNode node = new MsrmntRebarsTreeNode();
+                node.UpdateNode(null, dr);
+                Nodes4View.Add(node);
+            }
+            DataSet ds = Proj.Services.LoadData(Proj.OperationId, null, new DataItem[] { DataItem.RebarElmnts },
+                new string[] { Proj.ProjGID.ToString() }, new object[] { new RebarElmntsLoadParams() });
+            foreach (DataRow dr in ds.Tables[0].Rows)
+                Nodes4View.Add(CreateRebarElmntNode(dr, null));
         }
 
         /// <summary>

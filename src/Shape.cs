@@ -179,7 +179,7 @@ namespace quabeTro
             // already in the document is reused.
             if (blk == null)
                 blk = this.Figure.Document.Blocks.AddFromFile(
-                    string.Format(ilStandardLIB.ilStandardLIB.ApplicationFolder + "\\Shapes\\{0}.dwg", blkName), true);
+                    string.Format(ILStandardLIB.ilStandardLIB.ApplicationFolder + "\\Shapes\\{0}.dwg", blkName), true);
             return blk;
         }
 

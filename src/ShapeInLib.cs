@@ -70,15 +70,15 @@ namespace quabeTro
                                             string txt = refFig.TextString;
                                             // The text has the form "code=..."; the part before
                                             // '=' is matched against the parameter codes.
-                                            string pCode = ilStandardLIB.ilStandardLIB.StrUpToToken(ref txt, "=");
+                                            string pCode = ILStandardLIB.ilStandardLIB.StrUpToToken(ref txt, "=");
 
 
                                             foreach (MsrmntParam mP in m_RebarElmnt.ShpInMsrmntParams)
                                                 if (mP.Code == pCode)
                                                 {
                                                     refFig.TextString = string.Format("{0}", ilLIB.Num2View(mP.Value.ToStr()));
-                                                    refFig.HorJustify = VdConstHorJust.VdTextHCenter;
-                                                    refFig.VerJustify = VdConstVerJust.VdTextVBase;
+                                                    refFig.HorJustify = VdConstHorJust.vdTextAlignCenter;
+                                                    refFig.VerJustify = VdConstVerJust.vdTextAlignBottom;
                                                     refFig.Update();
 
                                                     Handled = true;

@@ -1,0 +1,9 @@
+namespace quabeTro
+{
+    /// <summary>
+    /// Marks a node of the rebars tree.
+    /// </summary>
+    public interface IMsrmntRebarsTreeNode
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace quabeTro
+{
+    /// <summary>
+    /// Marks the rebars tree of a project.
+    /// </summary>
+    public interface IRebarsTree
+    {
+    }
+}
