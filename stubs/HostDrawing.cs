@@ -150,7 +150,9 @@ namespace bririzoLib
 
     public static class MsrmntXProps
     {
-        public static string GetMsrmntXPropStr(this vdFigure f, MsrmntXPropsEnum e) => f.GetXPropStr(e.ToString());
+        // A label depends on the figure it labels (LabelFigId) as a dimension text does on its polyline (ParentFigId).
+        public static string GetMsrmntXPropStr(this vdFigure f, MsrmntXPropsEnum e) =>
+            e == MsrmntXPropsEnum.ParentFigId && f.GetXPropStr("ParentFigId") == "" ? f.GetXPropStr("LabelFigId") : f.GetXPropStr(e.ToString());
         public static void SetMsrmntXProp(this vdFigure f, MsrmntXPropsEnum e, ulong value, object extra = null) => f.SetXProp(e.ToString(), value);
     }
 
