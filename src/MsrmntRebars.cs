@@ -678,6 +678,8 @@ namespace quabeTro
              // once, so Calc can total the updated weights.
              foreach (DataRow row in m_RebarMsrmnt.TblMsrmntRebarElements.Rows)
              {
+                 // Only this measurement's own elements: the tree's other elements lie on other layers.
+                 if ((Guid)row["MREMsrmntId"] != m_RebarMsrmnt.MSRMNTGID) continue;
                  var id = new Guid(row["ObjGID"].ToString());
                  var rebarElmnt = new RebarElmnt(m_RebarMsrmnt, id);
                  rebarElmnt.Calculate();
