@@ -1266,7 +1266,12 @@ namespace quabeTro
 
             List<vdFigure> figs = this.GetFigs(FigTypeAllctnLen);
             if (figs != null && figs.Count > 0 && figs[0] is vdPolyline)
-                MREAllctnLen = Math.Round((figs[0] as vdPolyline).Length(), this.DecimalsNo);
+                try
+                {
+                    // The length comes from the figure, so that figure is not deleted.
+                    m_ClearAllctnLenFigs = false;
+                    MREAllctnLen = Math.Round((figs[0] as vdPolyline).Length(), this.DecimalsNo);
+                } finally { m_ClearAllctnLenFigs = true; }
             // Marked modified even when nothing changed, so the next Save writes the item.
             this.SetModified(true);
         }
