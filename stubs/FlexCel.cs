@@ -39,17 +39,13 @@ namespace FlexCel.XlsAdapter
             NewFile(1);
         }
 
-        public int ActiveSheet { get; set; } = 1;
-        public int SheetCount => m_Sheets.Count;
-
-        Sheet Active => m_Sheets[ActiveSheet - 1];
+        Sheet Active => m_Sheets[0];
 
         public override void NewFile(int sheetCount)
         {
             if (sheetCount < 1) throw new ArgumentOutOfRangeException(nameof(sheetCount));
             m_Sheets.Clear();
             for (int i = 0; i < sheetCount; i++) m_Sheets.Add(new Sheet());
-            ActiveSheet = 1;
         }
 
         public override void SetColWidth(int col, int width)
@@ -66,11 +62,6 @@ namespace FlexCel.XlsAdapter
             if (value == null || value is DBNull) Active.Cells.Remove(key);
             else Active.Cells[key] = value;
         }
-
-        /// <summary>Width in 1/256 of a character, or -1 when the column width was never set.</summary>
-        public int GetColWidth(int col) => Active.ColWidths.TryGetValue(col, out int w) ? w : -1;
-
-        public object GetCellValue(int row, int col) => Active.Cells.TryGetValue(Tuple.Create(row, col), out object v) ? v : null;
 
         public override void Save(string fileName)
         {
