@@ -343,6 +343,8 @@ namespace bririzoMediatorLib
     {
         readonly List<MsrmntsBaseIntfc> m_Intfcs = new List<MsrmntsBaseIntfc>();
         public void Register(MsrmntsBaseIntfc intfc) => m_Intfcs.Add(intfc);
+        /// <summary>The project's structure changed: each interface reloads its views.</summary>
+        public void Refresh() => m_Intfcs.ForEach(i => i.RefreshViews());
         public object Exec(ProjMdtrActions action, object prms)
         {
             foreach (var intfc in m_Intfcs)
@@ -396,6 +398,7 @@ namespace bririzoProject
             vdDocumentExt.SetXProp(s.Doc, "DecimalsNo", decimalsNo.ToString());
             vdDocumentExt.SetXProp(s.Doc, "OperationMode", mode.ToString());
             Sheets.Add(s);
+            Mediator.Refresh();
             return s;
         }
 

@@ -352,6 +352,7 @@ namespace bririzoMsrmntsBase
         public virtual object IntfcExec(ProjMdtrActions actionId, object prms) => null;
         protected virtual DataTable MsrmntsDt => null;
         protected virtual void Refresh() { }
+        internal void RefreshViews() => Refresh();
     }
 
     /// <summary>The base of a measurement table drawn on a sheet.</summary>
