@@ -629,16 +629,21 @@ namespace quabeTro
                            HostServices.ObjectUseMode.UseReadOnlyRuntimeValues);
                 dts[0] = ds.Tables[0];  // There is only one table here
             }
-            // Both tables are checked in turn with the same counter, so the result is unused in
-            // each. A null table is skipped.
-            foreach (DataTable dt in dts) if (dt != null) while (true)
-                {
-                    DataRow[] drs = dt.Select(string.Format("MRECode = '{0}'", v1 + v2.ToString()));
-                    if (!CodeExists(proj, Guid.Empty, null, drs, sheetId)) break;
-                    v2++;
-                    // Caps the search at 9999.
-                    if (v2 > 9999) ilLIB.ThrowExceptionSNH("Smoke test failed");
-                }
+            // Both tables are checked in turn with the same counter, and again while a pass moves
+            // it, so the result is unused in each. A null table is skipped.
+            int v2Checked;
+            do
+            {
+                v2Checked = v2;
+                foreach (DataTable dt in dts) if (dt != null) while (true)
+                    {
+                        DataRow[] drs = dt.Select(string.Format("MRECode = '{0}'", v1 + v2.ToString()));
+                        if (!CodeExists(proj, Guid.Empty, null, drs, sheetId)) break;
+                        v2++;
+                        // Caps the search at 9999.
+                        if (v2 > 9999) ilLIB.ThrowExceptionSNH("Smoke test failed");
+                    }
+            } while (v2 != v2Checked);
             return v1 + v2.ToString();
         }
                 
