@@ -232,6 +232,9 @@ namespace bririzoMsrmntsBase
                 if (saveParams.SaveMeasurementDoc && Document != null)
                     Proj.ProjectDrawingsManagement.DocToDB(MsrmntSheetIdOriginal, Document, null);
                 m_MsrmntDataset.AcceptChanges();
+                // The store now holds this tree: other open copies of it no longer give runtime values.
+                var ids = TblMsrmnt.Rows.Cast<DataRow>().Select(r => r["MSRMNTGID"]).ToList();
+                Proj.Services.OpenMsrmnts.RemoveAll(m => m != this && m.TblMsrmnt.Rows.Cast<DataRow>().Any(r => r.RowState != DataRowState.Deleted && ids.Contains(r["MSRMNTGID"])));
                 saved = true;
             }
             finally

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Reflection;
 using bririzoLib;
 using bririzoMediatorLib;
 using bririzoMsrmntsBase;
@@ -55,7 +54,7 @@ namespace quabeTro.Tests
                          $"2 {id} {h.Msrmnt.MSRMNTGID} R1 Stirrup 1.78 D12 2", followed);
 
             // The host's refresh of its views reloads the tree from the store.
-            typeof(MsrmntsRebarsIntfc).GetMethod("Refresh", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(h.Intfc, null);
+            h.Proj.Mediator.Refresh();
             Assert.Equal(followed, Shape());
         }
 
