@@ -343,6 +343,8 @@ namespace bririzoMediatorLib
     {
         readonly List<MsrmntsBaseIntfc> m_Intfcs = new List<MsrmntsBaseIntfc>();
         public void Register(MsrmntsBaseIntfc intfc) => m_Intfcs.Add(intfc);
+        /// <summary>Has each registered interface reload its views.</summary>
+        public void Refresh() => m_Intfcs.ForEach(i => i.RefreshViews());
         public object Exec(ProjMdtrActions action, object prms)
         {
             foreach (var intfc in m_Intfcs)

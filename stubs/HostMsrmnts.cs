@@ -175,12 +175,14 @@ namespace bririzoMsrmntsBase
             }
         }
 
-        /// <summary>The host's part: a new measurement on a sheet (under a sheet or a measurement), stored at once.</summary>
-        public static MsrmntBase Create(IProjectDomainExt proj, Guid sheetId, Guid parentId, vdDocument doc, string descr)
+        /// <summary>The host's part: a new measurement on a sheet (under a sheet or a measurement), stored at once; the
+        /// modules' views are then refreshed.</summary>
+        public static MsrmntBase Create(IProjectDomainExt proj, Guid sheetId, Guid parentId, vdDocument doc, string descr, MsrmntCallbackFunc callBack = null)
         {
-            var msrmnt = (MsrmntBase)proj.MdtrExec(ProjMdtrActions.NewMsrmnt, new MsrmntCreatePrms { OperationId = proj.OperationId, Proj = proj });
+            var msrmnt = (MsrmntBase)proj.MdtrExec(ProjMdtrActions.NewMsrmnt, new MsrmntCreatePrms { OperationId = proj.OperationId, Proj = proj, MsrmntCallBack = callBack });
             msrmnt.NewMeasurement(sheetId, parentId, "", doc, (int)msrmnt.MsrmntClassType, descr);
             msrmnt.Save(new MsrmntSaveParams());
+            (proj as bririzoProject.Project)?.Mediator.Refresh();
             return msrmnt;
         }
 
@@ -352,6 +354,7 @@ namespace bririzoMsrmntsBase
         public virtual object IntfcExec(ProjMdtrActions actionId, object prms) => null;
         protected virtual DataTable MsrmntsDt => null;
         protected virtual void Refresh() { }
+        internal void RefreshViews() => Refresh();
     }
 
     /// <summary>The base of a measurement table drawn on a sheet.</summary>
