@@ -175,14 +175,12 @@ namespace bririzoMsrmntsBase
             }
         }
 
-        /// <summary>The host's part: a new measurement on a sheet (under a sheet or a measurement), stored at once; the
-        /// modules' views are then refreshed.</summary>
+        /// <summary>The host's part: a new measurement on a sheet (under a sheet or a measurement), stored at once.</summary>
         public static MsrmntBase Create(IProjectDomainExt proj, Guid sheetId, Guid parentId, vdDocument doc, string descr, MsrmntCallbackFunc callBack = null)
         {
             var msrmnt = (MsrmntBase)proj.MdtrExec(ProjMdtrActions.NewMsrmnt, new MsrmntCreatePrms { OperationId = proj.OperationId, Proj = proj, MsrmntCallBack = callBack });
             msrmnt.NewMeasurement(sheetId, parentId, "", doc, (int)msrmnt.MsrmntClassType, descr);
             msrmnt.Save(new MsrmntSaveParams());
-            (proj as bririzoProject.Project)?.Mediator.Refresh();
             return msrmnt;
         }
 
@@ -196,6 +194,9 @@ namespace bririzoMsrmntsBase
             MSRMNTLayer = doc.Layers.Add(descr);
             MSRMNTLayer.SetXProp("MSRMNTGID", id);
             doc.ActiveLayer = MSRMNTLayer;
+            // The measurement joins the project at once, and the modules' views show it.
+            HostDataServices.Upsert(Proj.Services.Table(DataItem.MSRMNT), TblMsrmnt, true);
+            (Proj as bririzoProject.Project)?.Mediator.Refresh();
             return id;
         }
 
