@@ -259,8 +259,7 @@ namespace bririzoLib
     /// <summary>An undo list; actions created for it are appended to it.</summary>
     public class ActionsList : IActionsList
     {
-        public ActionsList(IActionsList parentActionsList) { Parent = parentActionsList; }
-        public IActionsList Parent { get; }
+        public ActionsList(IActionsList parentActionsList) { }
         public List<IAction> Actions { get; } = new List<IAction>();
 
         public static IAction CreateAction(Type actionType, MsrmntActionParams prms)
@@ -416,8 +415,6 @@ namespace bririzoProject
 
     public class ProjectModule
     {
-        public ProjectModule(IProjectDomainExt proj, Activatar.lncModules projectModuleType) { Proj = proj; ModuleType = projectModuleType; }
-        public IProjectDomainExt Proj { get; }
-        public Activatar.lncModules ModuleType { get; }
+        public ProjectModule(IProjectDomainExt proj, Activatar.lncModules projectModuleType) { }
     }
 }

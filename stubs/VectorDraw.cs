@@ -413,12 +413,6 @@ namespace VectorDraw.Professional.vdFigures
     public class vdText : vdFigure
     {
         public vdText() { }
-        public vdText(vdDocument doc, string s, gPoint at, double height)
-        {
-            SetUnRegisterDocument(doc);
-            setDocumentDefaults();
-            TextString = s; InsertionPoint = new gPoint(at); Height = height;
-        }
         public string TextString { get; set; } = "";
         public double Height { get; set; } = 1;
         public double Rotation { get; set; }
