@@ -815,7 +815,8 @@ namespace quabeTro
 
         /// <summary>
         /// Total bars = fixed count, or else truncate(allotment / spacing) + 1, or else 1, then
-        /// times the element count. Example: allotment 300, spacing 20, 3 elements gives (15 + 1) *
+        /// times the element count; the quotient is rounded to 9 decimals first, so that 2.4 / 0.2
+        /// counts as 12 and not 11.999999999999998. Example: allotment 300, spacing 20, 3 elements gives (15 + 1) *
         /// 3 = 48. Total length = length * 48. Weight = total length * size weight, rounded to
         /// DecimalsNo. An unknown size code gives weight 0.
         /// </summary>
@@ -825,7 +826,7 @@ namespace quabeTro
             this.m_MRETotalBarsNo = 1;
             if (MREBarsNo > 0) m_MRETotalBarsNo = MREBarsNo;
             else if (MREAllctnLen > 0 && MRESpacing > 0)
-                m_MRETotalBarsNo = ((int)Math.Truncate(MREAllctnLen / MRESpacing)) + 1;
+                m_MRETotalBarsNo = ((int)Math.Truncate(Math.Round(MREAllctnLen / MRESpacing, 9))) + 1;
             // An element count of 0 or less leaves the bar count unmultiplied.
             if (MREElmntsNo > 0) m_MRETotalBarsNo = m_MRETotalBarsNo * MREElmntsNo;
             MRETotalLen = this.MRELength * m_MRETotalBarsNo;

@@ -124,6 +124,8 @@ namespace quabeTro.Tests
             Assert.Equal((0, 3), (re.MREBarsNo, re.MRETotalBarsNo));
             re.MREAllctnLen = 1;
             Assert.Equal(15, re.MRETotalBarsNo);
+            re.MRESpacing = 0.2; re.MREAllctnLen = 2.4;
+            Assert.Equal((39, 78.0, 69.264), (re.MRETotalBarsNo, re.MRETotalLen, re.MREWeight));
             re.MREBarsNo = 2;
             re.MREAllctnLen = 1;
             re.MREElmntsNo = 0;
