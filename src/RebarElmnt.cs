@@ -816,9 +816,9 @@ namespace quabeTro
         /// <summary>
         /// Total bars = fixed count, or else truncate(allotment / spacing) + 1, or else 1, then
         /// times the element count; the quotient is rounded to 9 decimals first, so that 2.4 / 0.2
-        /// counts as 12 and not 11.999999999999998. Example: allotment 300, spacing 20, 3 elements gives (15 + 1) *
-        /// 3 = 48. Total length = length * 48. Weight = total length * size weight, rounded to
-        /// DecimalsNo. An unknown size code gives weight 0.
+        /// counts as 12 and not 11.999999999999998. Example: allotment 300, spacing 20, 3 elements
+        /// gives (15 + 1) * 3 = 48. Total length = length * 48. Weight = total length * size
+        /// weight, rounded to DecimalsNo. An unknown size code gives weight 0.
         /// </summary>
         void DoCalcs()
         {
