@@ -360,11 +360,13 @@ namespace quabeTro
 			vdBlock libShapeBlock = !isInstanceShape ? drawingDoc.Blocks.FindName(blockName) : null;
 			if (libShapeBlock == null)
 			{
+				vdDocumentComponent libShpComponent = null;
 				if (libShpDoc == null)
 				{
 					MemoryStream ms = new MemoryStream((byte[])dr["ShpFigure"]);
 					ms.Position = 0;
-					libShpDoc = new vdDocumentComponent().Document;
+					libShpComponent = new vdDocumentComponent();
+					libShpDoc = libShpComponent.Document;
 					libShpDoc.LoadFromMemory(ms, true);
 				}
 
@@ -392,6 +394,9 @@ namespace quabeTro
 						}
 				}
 				libShapeBlock.Update();
+				// The component made here for the row's figure is released once its block is copied.
+				if (libShpComponent != null)
+					libShpComponent.Dispose();
 			}
 			return libShapeBlock;
 		}
@@ -507,6 +512,10 @@ namespace quabeTro
 							}
 						}
 					}
+					// The sides are given in left to right order, as GetPolylineFromBlock and
+					// GetSegmentLengths give the polyline's vertices.
+					if (!IsLeft2Right(pl))
+						Array.Reverse(parmSides);
 					break;
 				}
 			}

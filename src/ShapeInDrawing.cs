@@ -62,10 +62,12 @@ namespace quabeTro
         {
             if (Figure == null) return;
 
-            // Dimensions and the image are refreshed before the label and length;
-            // base.UpdateElement then sends the image that was just built.
-            REShapeUtils.DrawFigureDimensions(null, m_RebarElmnt.Proj, m_RebarElmnt.MREId, Figure as vdPolyline,
+            // Dimensions (of a polyline figure; a block's figures are only cleared) and the image are
+            // refreshed before the label and length; base.UpdateElement then sends the image that was
+            // just built.
+            if (Figure is vdPolyline) REShapeUtils.DrawFigureDimensions(null, m_RebarElmnt.Proj, m_RebarElmnt.MREId, Figure as vdPolyline,
                 REShapeUtils.GetSegmentLengths(Figure as vdPolyline, m_RebarElmnt.DecimalsNo), 0, false, Color.Red);
+            else REShapeUtils.ClearFigure(Figure, false);
             PrepareImage();
             UpdateFigureLabel();
             CalcLength();
@@ -76,7 +78,15 @@ namespace quabeTro
         {
             List<ilNameValue> res = new List<ilNameValue>();
             
-                double[] vals = REShapeUtils.GetSegmentLengths(Figure as vdPolyline, m_RebarElmnt.DecimalsNo);
+                // A block's polyline is a temporary one, deleted once it is measured, as in CalcLength.
+                vdPolyline pl = Figure as vdPolyline ?? REShapeUtils.GetPolylineFromBlock(Figure as vdInsert);
+                double[] vals = REShapeUtils.GetSegmentLengths(pl, m_RebarElmnt.DecimalsNo);
+                if (Figure is vdInsert && pl != null)
+                {
+                    pl.Delete();
+                    Figure.Document.ClearEraseItems();
+                }
+                if (vals != null)
                 // Values are named by their 1-based segment position, which is the order
                 // StoreValues reads them back in.
                 for (int i = 0; i < vals.Length; i++)

@@ -77,6 +77,8 @@ namespace quabeTro
                                                 if (mP.Code == pCode)
                                                 {
                                                     refFig.TextString = string.Format("{0}", ilLIB.Num2View(mP.Value.ToStr()));
+                                                    refFig.InsertionPoint = uPt;
+                                                    refFig.Rotation = ang;
                                                     refFig.HorJustify = VdConstHorJust.vdTextAlignCenter;
                                                     refFig.VerJustify = VdConstVerJust.vdTextAlignBottom;
                                                     refFig.Update();
@@ -187,14 +189,18 @@ namespace quabeTro
                     // variables.
                     mXpr = new Expression(scriptCode[i], i == 0, false); // We can use an expression without variables
 
+                    // A failing line leaves no result, so the formula gets 0 and not the value
+                    // of an earlier assignment.
                     if (mXpr.Errors.Count > 0)
                     {
+                        rslt = null;
                         break;
                     }
 
                     rslt = mXpr.Eval();
                     if (mXpr.Errors.Count > 0)
                     {
+                        rslt = null;
                         break;
                     }
 

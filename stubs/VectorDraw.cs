@@ -51,7 +51,7 @@ namespace VectorDraw.Professional.Constants
 
 namespace VectorDraw.Professional.Components
 {
-    public class vdDocumentComponent
+    public class vdDocumentComponent : System.ComponentModel.Component
     {
         public vdDocument Document { get; } = new vdDocument();
     }

@@ -46,7 +46,7 @@ namespace quabeTro.Tests
         }
 
         // The library shape (row and LibShape) and an insert of its own block on the sheet, as the host places it.
-        static vdInsert LibInsert(TestHost h, out LibShape ls, string lenFormula = "2*A+B+AB")
+        static vdInsert LibInsert(TestHost h, out LibShape ls, string lenFormula = "2*A+B+AB", string figure = LibFigure)
         {
             ls = new LibShape { ShpId = Guid.NewGuid() };
             ls.Parameters.Add(new LibShapeParameter { Code = "A", Value = 0.3 });
@@ -54,7 +54,7 @@ namespace quabeTro.Tests
             ls.Parameters.Add(new LibShapeParameter { Code = "AB", Value = 2 });
             ls.Formulae.Add(new LibShapeFormula { Code = "X", Formula = "A*3" });
             ls.Formulae.Add(new LibShapeFormula { Code = LibData.ShapeFormulaLenCode, Formula = lenFormula });
-            DataRow row = BririzoAppServices.Lib.Shapes.Rows.Add(ls.ShpId, Encoding.UTF8.GetBytes(LibFigure));
+            DataRow row = BririzoAppServices.Lib.Shapes.Rows.Add(ls.ShpId, Encoding.UTF8.GetBytes(figure));
             var blk = REShapeUtils.GetLibShapeBlock(h.Sheet.Doc, null, "Shp_" + Guid.NewGuid(), row, true);
             var ins = new vdInsert(h.Sheet.Doc, blk, new gPoint(5, 5), 0, 1, 1, 1);
             h.Sheet.Doc.Model.Entities.AddItem(ins);
@@ -181,6 +181,7 @@ namespace quabeTro.Tests
         [Theory]
         [InlineData("A/0", -9999, "0.3/0")]
         [InlineData("A+*B", 0, "0.3+*1")]
+        [InlineData("", 0, "")]
         public void LibraryLengthOfAnInfiniteOrFailingFormula(string formula, double len, string analysis)
         {
             var h = new TestHost();
@@ -189,6 +190,35 @@ namespace quabeTro.Tests
             re.ShapeFromLib(ls, ins);
             Assert.Equal(len, re.MRELength, 9);
             Assert.Equal(analysis, re.MRELengthAnalysis);
+        }
+
+        [Fact]
+        public void LibraryShapeDrawnRightToLeftLabelsItsParameterSides()
+        {
+            var h = new TestHost();
+            var re = h.New();
+            // Stored from its right end: A on the 0.5 right side, B on the bottom, the 0.3 left side has no parameter.
+            var ins = LibInsert(h, out LibShape ls, figure: "docx DocRelationships=P1,TA,0;P1,TB,1\n" +
+                "pline id=P1 1,0.5 1,0 0,0 0,0.3\n" +
+                "text id=TA 1,0.25 0.1 x:ShapeParam=A | A=10\n" +
+                "text id=TB 0.5,0 0.1 x:ShapeParam=B | B=10\n");
+            re.ShapeFromLib(ls, ins);
+            var blk = (vdBlock)REShapeUtils.GetRebarElmntFigBlock(h.Proj, re.MREId, ins, re.MRELibShapeId, re.MRETblLibShapeId, "Fig", 0, null, true);
+            Assert.Equal(new[] { "1", "0.5" }, blk.Entities.OfType<vdText>().Select(t => t.TextString));
+        }
+
+        [Fact]
+        public void BlockDrawnAsAShapeIsMeasuredAndListsItsSides()
+        {
+            var h = new TestHost();
+            var re = h.New();
+            var ins = LibInsert(h, out _);
+            re.AssignFigure(ins, RebarElmnt.FigTypeShp, Guid.Empty);
+            int figs = Figs(h).Count;
+            Assert.Equal(1.6, re.MRELength, 9);
+            var sh = (Shape)re.GetShape();
+            Assert.Equal(new[] { 0.3, 1, 0.3 }, sh.GetValues().Select(v => v.Value));
+            Assert.Equal(figs, Figs(h).Count);
         }
 
         [Fact]
