@@ -15,8 +15,8 @@ using VectorDraw.Professional.vdPrimaries;
 namespace quabeTro
 {
    /// <summary>
-   /// Builds the bar-bending schedule as a table on the sheet. The running totals are fields, so
-   /// they keep adding up across BuildTable calls on the same instance.
+   /// Builds the bar-bending schedule as a table on the sheet. The running totals are fields,
+   /// reset at the start of each BuildTable call.
    /// </summary>
    public class RebarsTable : MsrmntsTable
    {
@@ -311,6 +311,8 @@ namespace quabeTro
          try
          {
             Cursor.Current = Cursors.WaitCursor;
+            m_SumTotalLen = 0.0;
+            m_SumWeight = 0.0;
             DataTable dt = Proj.Services.ProjectsHostServices.GetSheetRebarElements(docId);
 
             DataRow[] drarr = DoSort(dt);

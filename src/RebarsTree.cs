@@ -287,6 +287,7 @@ namespace quabeTro
                 // example, a weight going from 12 to 15 adds 3 to each measurement ancestor.
                 double o = nrtn.Value;
                 nrtn.Value = re.MREWeight;
+                nrtn.MREWeight = re.MREWeight;
 
                 MsrmntRebarsTreeNode parent = Nodes4View.SingleOrDefault(x => x.Id == nrtn.ParentId);
                 // The walk goes up through measurement ancestors and stops at the first node of

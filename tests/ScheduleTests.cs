@@ -106,9 +106,9 @@ namespace quabeTro.Tests
             return s;
         }
 
-        static string[] Build(TestHost h, RebarsTableSpec spec, out vdAlcTable tb)
+        static string[] Build(TestHost h, RebarsTableSpec spec, out vdAlcTable tb, RebarsTable table = null)
         {
-            new RebarsTable(h.Proj).BuildTable(h.Sheet.Doc, h.Sheet.Id, spec);
+            (table ?? new RebarsTable(h.Proj)).BuildTable(h.Sheet.Doc, h.Sheet.Id, spec);
             var t = tb = h.Sheet.Doc.Model.Entities.OfType<vdAlcTable>().Last();
             return Enumerable.Range(0, t.Rows).Select(r => string.Join("|", Enumerable.Range(0, t.Columns).Select(c => t.GetCell(r, c).TextString))).ToArray();
         }
@@ -119,7 +119,10 @@ namespace quabeTro.Tests
             var h = new TestHost();
             Add(h, h.Msrmnt, 1, 0.5);
             Add(h, h.Msrmnt, 1, 0.5, 1);   // 0.44 kg each: printed 0.4, totals 0.8 (not 0.9)
-            var rows = Build(h, Spec("Schedule", 1), out var tb);
+            var table = new RebarsTable(h.Proj);
+            Build(h, Spec("Schedule", 1), out _, table);
+            // Built again by the same table, the totals start over.
+            var rows = Build(h, Spec("Schedule", 1), out var tb, table);
             Assert.Equal(new[] { "Schedule||||", "Code|Descr|Shape|Len|Kg", "R1|M1||0.50|0.4", "R2|M1||0.50|0.4", "|||1.00|0.8" }, rows);
             Assert.Equal(h.Sheet.Doc.Layers.FindName("RebarsTable"), tb.Layer);
             var cell = tb.GetCell(2, 2).BoundingBox;

@@ -73,7 +73,7 @@ namespace quabeTro.Tests
             re.MREAllctnLen = 1; // 6 bars: 10.66
             re.MRECode = "R7";
             re.MREDescr = "Top";
-            Assert.Equal(new object[] { "R7", "Top", 10.66 }, new object[] { Node(h, id).Code, Node(h, id).Descr, Node(h, id).Value });
+            Assert.Equal(new object[] { "R7", "Top", 10.66, 10.66 }, new object[] { Node(h, id).Code, Node(h, id).Descr, Node(h, id).Value, Node(h, id).MREWeight });
             Assert.Equal(10.66, Node(h, m2.MSRMNTGID).Value, 6);
             Assert.Equal(0.89 + 10.66, Node(h, h.Msrmnt.MSRMNTGID).Value, 6);
             Assert.Equal(0, Node(h, h.Sheet.Id).Value);
